@@ -25,9 +25,9 @@ public static class EndpointExtensions
         // 503.
         if (alwaysOk)
         {
-            options.ResultStatusCodes[HealthStatus.Healthy] = 200;
-            options.ResultStatusCodes[HealthStatus.Degraded] = 200;
-            options.ResultStatusCodes[HealthStatus.Unhealthy] = 200;
+            options.ResultStatusCodes[HealthStatus.Healthy] = StatusCodes.Status200OK;
+            options.ResultStatusCodes[HealthStatus.Degraded] = StatusCodes.Status200OK;
+            options.ResultStatusCodes[HealthStatus.Unhealthy] = StatusCodes.Status200OK;
         }
 
         return endpoints.MapHealthChecks(pattern, options);
