@@ -28,7 +28,7 @@ public static class HealthChecksBuilderExtensions
                 // Captured before reassignment so the wrapper calls the previous factory instead
                 // of itself.
                 var inner = registration.Factory;
-                registration.Factory = (IServiceProvider sp) =>
+                registration.Factory = sp =>
                     new RetryingHealthCheck(inner(sp), maxAttempts, delay);
             }
         });
